@@ -90,18 +90,23 @@ namespace Rhino.Commands
             return Names.TryGetValue(id, out name) ? name : null;
         }
 
+        private static Guid IdOf(string englishName)
+        {
+            return Names.First(n => string.Equals(n.Value, englishName, StringComparison.OrdinalIgnoreCase)).Key;
+        }
+
         internal static Result Run(string englishName) { return Runs[englishName](); }
 
         // A command starts, the user's or a script's
         public static void Begin(string englishName)
         {
-            Running.Add(Names.First(n => string.Equals(n.Value, englishName, StringComparison.OrdinalIgnoreCase)).Key);
+            Running.Add(IdOf(englishName));
             if (BeginCommand != null) BeginCommand(null, new CommandEventArgs(englishName, Result.Nothing));
         }
 
         public static void End(string englishName, Result result)
         {
-            Running.RemoveAll(id => string.Equals(Names[id], englishName, StringComparison.OrdinalIgnoreCase));
+            Running.Remove(IdOf(englishName));
             if (EndCommand != null) EndCommand(null, new CommandEventArgs(englishName, result));
         }
     }
