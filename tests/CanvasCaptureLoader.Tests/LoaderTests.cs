@@ -39,10 +39,16 @@ public class LoaderTests
         }
     }
 
+    // Rhino has the CanvasCapture plug-in loaded from this file
+    private static string PlugIn(string file)
+    {
+        return "--plugin \"" + file + "\"";
+    }
+
     [Fact]
     public void TellsGrasshopperItsNameDescriptionAndIcon()
     {
-        string output = Run(Gha, "--plugin \"" + Gha + "\"");
+        string output = Run(Gha, PlugIn(Gha));
 
         Assert.Contains("CanvasCapture by Alex Placeholder <author@maker.example>: Frames a region of the Grasshopper canvas and exports it as a high resolution PNG.", output);
         Assert.Contains("icon 24x24", output);
@@ -56,7 +62,7 @@ public class LoaderTests
         File.WriteAllText(Path.Combine(package, "1.1.0", "CanvasCapture.rhp"), "");
         string own = Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha");
 
-        string output = Run(own, "--plugin \"" + Path.Combine(package, "1.1.0", "CanvasCapture.rhp") + "\"");
+        string output = Run(own, PlugIn(Path.Combine(package, "1.1.0", "CanvasCapture.rhp")));
 
         string version = new Version(FileVersionInfo.GetVersionInfo(own).FileVersion).ToString(3);
         Assert.Contains("loader " + version + " loaded from " + Path.Combine(package, "1.2.0"), output);
@@ -77,7 +83,7 @@ public class LoaderTests
     public void StepsAsideOnClosingOnlyForAWaitingUpdate()
     {
         string package = Package("1.3.0", "1.2.0", "1.3.0");
-        string output = Run(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha"), "--plugin \"" + Gha + "\"");
+        string output = Run(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha"), PlugIn(Gha));
 
         Assert.Contains("Restart Rhino to finish the update", output);
         Assert.True(File.Exists(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha.old")));
@@ -85,14 +91,14 @@ public class LoaderTests
         Assert.True(File.Exists(Path.Combine(package, "1.3.0", "CanvasCaptureLoader.gha")));
 
         package = Package("1.2.0", "1.2.0");
-        Run(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha"), "--plugin \"" + Gha + "\"");
+        Run(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha"), PlugIn(Gha));
         Assert.True(File.Exists(Path.Combine(package, "1.2.0", "CanvasCaptureLoader.gha")));
     }
 
     [Fact]
     public void RunsTheCommandOnce()
     {
-        string output = Run(Gha, "--plugin \"" + Gha + "\"");
+        string output = Run(Gha, PlugIn(Gha));
 
         Assert.Contains("running the CanvasCapture command from " + Gha, output);
         Assert.Single(Regex.Matches(output, "stand-in CanvasCapture command ran"));
@@ -102,7 +108,7 @@ public class LoaderTests
     [Fact]
     public void WaitsForTheUsersCommandFirst()
     {
-        string output = Run(Gha, "--plugin \"" + Gha + "\" --busy 2");
+        string output = Run(Gha, PlugIn(Gha) + " --busy 2");
 
         int waiting = output.IndexOf("waiting for Line to finish");
         Assert.InRange(waiting, 0, output.IndexOf("stand-in CanvasCapture command ran"));
@@ -116,13 +122,13 @@ public class LoaderTests
         Assert.Contains("not registered", output);
         Assert.Contains("command known to Rhino: no", output);
         Assert.Contains("gave up after 10 tries", output);
-        Assert.Contains("that file is gone", Run(Gha, "--plugin \"" + Path.Combine(Bin, "missing.rhp") + "\""));
+        Assert.Contains("that file is gone", Run(Gha, PlugIn(Path.Combine(Bin, "missing.rhp"))));
     }
 
     [Fact]
     public void ReportsAFailedRun()
     {
-        string output = Run(Gha, "--plugin \"" + Gha + "\" --result Failure");
+        string output = Run(Gha, PlugIn(Gha) + " --result Failure");
 
         Assert.Contains("ended with Failure", output);
         Assert.Contains(Path.Combine(".rhinocode", "logs"), output);
