@@ -362,8 +362,9 @@ namespace CanvasCapture
         {
             get
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CanvasCapture.icon24.png"))
-                    return stream == null ? null : new Bitmap(stream);
+                // Left open: a bitmap reads from its stream for as long as it lives
+                Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CanvasCapture.icon24.png");
+                return stream == null ? null : new Bitmap(stream);
             }
         }
     }
