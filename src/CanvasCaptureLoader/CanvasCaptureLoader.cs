@@ -323,7 +323,7 @@ namespace CanvasCapture
         // One line, so a missing or stale plugin registration is no longer invisible
         private static void SayWhereThePlugInIs()
         {
-            string location = null;
+            string location;
             try
             {
                 location = Rhino.PlugIns.PlugIn.PathFromId(new Guid(PlugInId));
